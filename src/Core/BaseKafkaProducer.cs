@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using Confluent.Kafka;
 using Mitevex.Core.Tracing;
+using System.Diagnostics;
 using System.Text;
 
 namespace Mitevex.Kafka.Infrastructure.Core;
@@ -50,6 +51,8 @@ public abstract class BaseKafkaProducer<TMessage> : IKafkaProducer<TMessage>, ID
         CancellationToken cancellationToken = default)
     {
         using var scope = KafkaOperationTracing.Start("produce", Topic, out _);
+        long publishStartedAt = Stopwatch.GetTimestamp();
+        Exception? publishException = null;
         try
         {
             var value = _serializer.Serialize(message);
@@ -61,11 +64,10 @@ public abstract class BaseKafkaProducer<TMessage> : IKafkaProducer<TMessage>, ID
                 Key = key,
                 Value = value,
                 Timestamp = new Timestamp(timestamp),
-                Headers = headers ?? new Headers()
+                Headers = KafkaTraceContext.CreateHeaders(headers)
             };
 
-            // When the caller passes Headers, these entries are added to that same object, so
-            // publishing it twice adds them twice.
+            // The entries go into a copy of the caller's Headers, so that object stays unchanged.
             kafkaMessage.Headers.Add("messageId", Encoding.UTF8.GetBytes(messageId));
             // The round-trip format keeps the offset and full precision of the timestamp set on
             // the message.
@@ -79,13 +81,19 @@ public abstract class BaseKafkaProducer<TMessage> : IKafkaProducer<TMessage>, ID
         }
         catch (KafkaException ex)
         {
+            publishException = ex;
             _logger.LogError(ex, "Kafka publish error: topic={Topic}, reason={Reason}", Topic, ex.Error.Reason);
             throw;
         }
         catch (Exception ex)
         {
+            publishException = ex;
             _logger.LogError(ex, "Unexpected error publishing message to topic={Topic}", Topic);
             throw;
+        }
+        finally
+        {
+            KafkaMetrics.RecordPublish(Topic, Stopwatch.GetElapsedTime(publishStartedAt), publishException);
         }
     }
 

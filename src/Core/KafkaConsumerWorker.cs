@@ -4,7 +4,6 @@ using System.Linq;
 using Confluent.Kafka;
 using Microsoft.Extensions.Logging;
 using Mitevex.Kafka.Infrastructure.Configuration;
-using Mitevex.Kafka.Infrastructure.Interfaces;
 using ConsumerConfig = Confluent.Kafka.ConsumerConfig;
 
 namespace Mitevex.Kafka.Infrastructure.Core;
@@ -755,9 +754,9 @@ internal sealed class KafkaConsumerWorker
             case OutcomeKind.Processed:
                 StoreOffsets(client, inFlight.Results);
                 break;
-            // With CommitAndSkip a failed message is stored like a processed one and is not tried
+            // With SkipAndCommit a failed message is stored like a processed one and is not tried
             // again. A Faulted outcome never takes this path.
-            case OutcomeKind.Failed when ResolveFailurePolicy() == ConsumerFailurePolicy.CommitAndSkip:
+            case OutcomeKind.Failed when ResolveFailurePolicy() == ConsumerFailurePolicy.SkipAndCommit:
                 StoreOffsets(client, inFlight.Results);
                 break;
             case OutcomeKind.Failed:

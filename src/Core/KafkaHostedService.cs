@@ -56,15 +56,24 @@ public class KafkaHostedService : IHostedService
 
         // Options are validated once at construction, so invalid settings fail host creation
         // before any consumer is built.
-        var validationContext = new ValidationContext(_options);
+        ValidateOptions(_options);
+
+        _logger.LogInformation("KafkaHostedService инициализирован: BootstrapServers={BootstrapServers}", _options.BootstrapServers);
+    }
+
+    /// <summary>
+    /// Also called before the producer is built, which the host resolves first, so that broken
+    /// settings are reported by their rules rather than by the Kafka client.
+    /// </summary>
+    internal static void ValidateOptions(KafkaOptions options)
+    {
+        var validationContext = new ValidationContext(options);
         var validationResults = new List<ValidationResult>();
-        if (!Validator.TryValidateObject(_options, validationContext, validationResults, validateAllProperties: true))
+        if (!Validator.TryValidateObject(options, validationContext, validationResults, validateAllProperties: true))
         {
             var errors = string.Join(", ", validationResults.Select(r => r.ErrorMessage));
             throw new InvalidOperationException($"Некорректные настройки Kafka: {errors}");
         }
-
-        _logger.LogInformation("KafkaHostedService инициализирован: BootstrapServers={BootstrapServers}", _options.BootstrapServers);
     }
 
     /// <inheritdoc />

@@ -59,7 +59,7 @@ public static class KafkaMetrics
     /// Records only the receive duration; the consumed message count is kept separately in
     /// RecordConsumed.
     /// </summary>
-    internal static void RecordReceive(string topic, string? consumerGroup, TimeSpan duration, Exception? exception)
+    internal static void RecordReceive(string topic, string? consumerGroup, TimeSpan duration, Exception? exception = null)
     {
         var tags = CreateTags("receive", topic, consumerGroup);
         AddErrorTag(ref tags, exception);

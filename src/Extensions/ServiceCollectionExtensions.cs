@@ -44,6 +44,7 @@ public static class ServiceCollectionExtensions
             services.TryAddSingleton<IProducer<string, string>>(sp =>
             {
                 var options = sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<KafkaOptions>>().Value;
+                KafkaHostedService.ValidateOptions(options);
                 var config = CreateProducerConfig(options);
 
                 return new ProducerBuilder<string, string>(config)
