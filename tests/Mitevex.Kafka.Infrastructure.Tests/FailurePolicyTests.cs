@@ -71,8 +71,9 @@ public class FailurePolicyTests
         Assert.Equal(["fail 2", "after"], consumer.HandledTexts());
         var flaky = consumer.Attempts.Where(a => a.Text == "fail 2").Select(a => a.At).ToList();
         Assert.Equal(3, flaky.Count);
-        Assert.True((flaky[1] - flaky[0]).TotalMilliseconds >= 95);
-        Assert.True((flaky[2] - flaky[1]).TotalMilliseconds >= 195);
+        // Timers may fire a clock tick early: 100 ms, then 200 ms, within 20 ms.
+        Assert.True((flaky[1] - flaky[0]).TotalMilliseconds >= 80);
+        Assert.True((flaky[2] - flaky[1]).TotalMilliseconds >= 180);
         Assert.Equal(3, consumer.Attempts.Count(a => a.Text == "poison"));
         var (failed, error) = Assert.Single(consumer.Failed);
         Assert.Equal(1, failed.Offset.Value);
