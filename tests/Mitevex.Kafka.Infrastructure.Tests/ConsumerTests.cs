@@ -58,7 +58,8 @@ public class ConsumerTests
             Assert.Equal(12, consumer.Handled.Count);
         }
 
-        Assert.Equal(12, TestKafka.Committed("consume-group", SharedTopic, 4).Sum());
+        // A partition that got none of the random keys has no committed offset (-1001).
+        Assert.Equal(12, TestKafka.Committed("consume-group", SharedTopic, 4).Sum(offset => Math.Max(offset, 0)));
 
         using (var host = await StartHost(SharedTopic, 4, s => s.AddKafkaConsumer<OrdersConsumer>(TestKafka.Configuration).AddKafkaConsumer<LatestConsumer>(TestKafka.Configuration)))
         {
