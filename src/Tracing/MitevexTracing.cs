@@ -7,9 +7,7 @@ namespace Mitevex.Core.Tracing;
 /// </summary>
 internal static class MitevexTracing
 {
-    public const string SourceName = "Mitevex";
-
-    private static readonly ActivitySource Source = new(SourceName);
+    private static readonly ActivitySource Source = new("Mitevex");
 
     /// <summary>
     /// "00-{trace id}-{span id}-{flags}", flags 01 for a recorded context; null for a default
