@@ -8,6 +8,7 @@ public sealed partial class KafkaBroker
     private const short IllegalGeneration = 22;
     private const short UnknownMemberId = 25;
     private const short RebalanceInProgress = 27;
+    private const short MemberIdRequired = 79;
 
     private readonly Dictionary<string, Group> _groups = [];
     private readonly Dictionary<string, Dictionary<(string Topic, int Partition), (long Offset, string? Metadata)>> _offsets = [];
@@ -43,6 +44,8 @@ public sealed partial class KafkaBroker
         public string Leader { get; set; } = "";
         public DateTime RebalanceStartedAt { get; set; }
         public Dictionary<string, byte[]> Assignments { get; set; } = [];
+        /// <summary>Member ids given out but not yet brought back in a JoinGroup, with when they are forgotten.</summary>
+        public Dictionary<string, DateTime> PendingIds { get; } = [];
     }
 
     private async Task<byte[]?> JoinGroup(WireReader r, short version, string clientId)
@@ -60,9 +63,15 @@ public sealed partial class KafkaBroker
         {
             var group = GetGroup(groupId);
             var member = group.Members.Find(m => m.Id == memberId);
-            if (memberId == "")
+            // From version 4 a new member without a group instance id is first given its id, to join with.
+            if (memberId == "" && instanceId == null && version >= 4)
             {
-                member = new Member($"{clientId}-{Guid.NewGuid()}");
+                memberId = $"{clientId}-{Guid.NewGuid()}";
+                group.PendingIds[memberId] = DateTime.UtcNow.AddMilliseconds(sessionTimeoutMs);
+            }
+            else if (memberId == "" || group.PendingIds.Remove(memberId))
+            {
+                member = new Member(memberId == "" ? $"{clientId}-{Guid.NewGuid()}" : memberId);
                 // A member that brings a group instance id takes the place of the one that held it.
                 var previous = instanceId == null ? null : group.Members.Find(m => m.InstanceId == instanceId);
                 if (previous != null)
@@ -79,7 +88,9 @@ public sealed partial class KafkaBroker
 
             if (member == null)
             {
-                joined = Task.FromResult(UnknownMemberJoin);
+                joined = Task.FromResult(group.PendingIds.ContainsKey(memberId)
+                    ? UnknownMemberJoin with { Error = MemberIdRequired, MemberId = memberId }
+                    : UnknownMemberJoin);
             }
             else
             {
@@ -214,7 +225,7 @@ public sealed partial class KafkaBroker
             if (generation != -1)
             {
                 var group = GetGroup(groupId);
-                error = CheckMember(group, group.Members.Find(m => m.Id == memberId), generation);
+                error = CheckMember(group, group.Members.Find(m => m.Id == memberId), generation, commit: true);
                 if (error == 0 && group.State == GroupState.CompletingRebalance) error = RebalanceInProgress;
             }
 
@@ -270,12 +281,15 @@ public sealed partial class KafkaBroker
         return group;
     }
 
-    /// <summary>Every request of a member keeps its session alive.</summary>
-    private static short CheckMember(Group group, Member? member, int generation)
+    /// <summary>
+    /// Every request of a member keeps its session alive. A commit is taken while the other members
+    /// join a rebalance; its caller refuses it while the rebalance completes.
+    /// </summary>
+    private static short CheckMember(Group group, Member? member, int generation, bool commit = false)
     {
         if (member == null) return UnknownMemberId;
         member.LastSeen = DateTime.UtcNow;
-        if (group.State == GroupState.PreparingRebalance) return RebalanceInProgress;
+        if (group.State == GroupState.PreparingRebalance && !commit) return RebalanceInProgress;
         return generation == group.Generation ? (short)0 : IllegalGeneration;
     }
 
@@ -366,6 +380,8 @@ public sealed partial class KafkaBroker
                 var now = DateTime.UtcNow;
                 foreach (var group in _groups.Values)
                 {
+                    foreach (var (id, forgetAt) in group.PendingIds)
+                        if (forgetAt < now) group.PendingIds.Remove(id);
                     var dropped = group.Members.Where(m =>
                             (m.PendingJoin == null && m.PendingSync == null &&
                              (now - m.LastSeen).TotalMilliseconds > m.SessionTimeoutMs) ||
