@@ -215,14 +215,16 @@ public class KafkaTopicBootstrapService
     private AdminClientConfig CreateAdminConfig()
     {
         // Only connection and SASL settings are passed; AdditionalConfig is not applied to the
-        // admin client.
+        // admin client. Its metadata request must not let the broker create a missing topic with
+        // the broker's defaults, so that the topic is created here with its own settings.
         return new AdminClientConfig
         {
             BootstrapServers = _options.BootstrapServers,
             SecurityProtocol = _options.SecurityProtocol,
             SaslMechanism = _options.SaslMechanism,
             SaslUsername = _options.SaslUsername,
-            SaslPassword = _options.SaslPassword
+            SaslPassword = _options.SaslPassword,
+            AllowAutoCreateTopics = false
         };
     }
 }
