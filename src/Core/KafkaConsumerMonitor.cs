@@ -46,15 +46,14 @@ public sealed class KafkaConsumerMonitor : IKafkaConsumerMonitor
     }
 
     /// <summary>
-    /// Records a consumer startup failure. Never downgrades Ready or Unavailable — the consumer
-    /// pipeline can come up and fail on its own between the connect watchdog's readiness check
-    /// and its state update.
+    /// Records a consumer startup failure. Never downgrades Started or Stopping — StopAsync can
+    /// set Stopping between the background startup's failed attempt and this update.
     /// </summary>
     internal void SetStartupError(string? error)
     {
         lock (_lock)
         {
-            // Error text is accepted only while still waiting. Once Ready or Unavailable is
+            // Error text is accepted only while still waiting. Once Started or Stopping is
             // reached, a late failure leaves the state's error unchanged.
             if (_startupState == KafkaConsumerStartupState.WaitingForKafka)
                 _startupError = error;
@@ -63,15 +62,15 @@ public sealed class KafkaConsumerMonitor : IKafkaConsumerMonitor
 
     /// <summary>
     /// Transitions the consumer startup state only if it still holds <paramref name="expected"/>
-    /// (compare-and-set). Used to publish readiness without clobbering an Unavailable verdict the
-    /// consumer pipeline reached on its own. A successful transition clears any startup error.
+    /// (compare-and-set). Used to publish Started without overwriting a Stopping state that
+    /// StopAsync set meanwhile. A successful transition clears any startup error.
     /// </summary>
     internal bool TrySetStartupState(KafkaConsumerStartupState expected, KafkaConsumerStartupState state)
     {
         lock (_lock)
         {
-            // Compare-and-set. For example, a watchdog expecting WaitingForKafka that finds
-            // Unavailable returns false and leaves that verdict in place.
+            // Compare-and-set. For example, the background startup expecting WaitingForKafka that
+            // finds Stopping returns false and leaves that state in place.
             if (_startupState != expected)
                 return false;
             _startupState = state;
@@ -185,15 +184,15 @@ internal sealed class KafkaConsumerWorkerSettings
     /// </summary>
     public TimeSpan ShutdownGateWait { get; init; } = TimeSpan.FromSeconds(12);
 
-    /// <summary>Ceiling for the subscribe-retry backoff (<see cref="ReconnectDelay"/> doubling).</summary>
+    /// <summary>Ceiling for the handler retry backoff (<see cref="IKafkaConsumer.RetryDelay"/> doubling).</summary>
     public TimeSpan MaxRetryDelay { get; init; } = TimeSpan.FromHours(1);
 
     /// <summary>Throttle window for repeated identical Kafka consume errors in the worker log.</summary>
     public TimeSpan ErrorLogThrottle { get; init; } = TimeSpan.FromMinutes(1);
 
     /// <summary>
-    /// Continuous <c>_fail</c> (broker unreachable) window after which a subscribe
-    /// failure is logged at <c>Critical</c>. Cleared once the broker recovers.
+    /// How long after the last connectivity error the broker counts as unreachable, so shutdown
+    /// skips the commit and closes without leaving the group. Cleared once the broker recovers.
     /// </summary>
     public TimeSpan BrokerUnreachableWindow { get; init; } = TimeSpan.FromSeconds(15);
 

@@ -12,10 +12,10 @@ public class KafkaHealthCheck : IHealthCheck
     private readonly IProducer<string, string> _producer;
     private readonly ILogger<KafkaHealthCheck> _logger;
 
-    public KafkaHealthCheck(IProducer<string, string> producer, ILogger<KafkaHealthCheck> _logger)
+    public KafkaHealthCheck(IProducer<string, string> producer, ILogger<KafkaHealthCheck> logger)
     {
         _producer = producer ?? throw new ArgumentNullException(nameof(producer));
-        this._logger = _logger ?? throw new ArgumentNullException(nameof(_logger));
+        _logger = logger ?? throw new ArgumentNullException(nameof(logger));
     }
 
     /// <summary>
