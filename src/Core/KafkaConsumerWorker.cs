@@ -4,7 +4,6 @@ using System.Linq;
 using Confluent.Kafka;
 using Microsoft.Extensions.Logging;
 using Mitevex.Kafka.Infrastructure.Configuration;
-using ConsumerConfig = Confluent.Kafka.ConsumerConfig;
 
 namespace Mitevex.Kafka.Infrastructure.Core;
 
@@ -1057,15 +1056,14 @@ internal sealed class KafkaConsumerWorker
         }
         catch (Exception ex)
         {
-            Exception error = ex;
-            processingException = error;
-            activity?.SetStatus(ActivityStatusCode.Error, error.Message);
+            processingException = ex;
+            activity?.SetStatus(ActivityStatusCode.Error, ex.Message);
             _logger.LogError(
-                error,
+                ex,
                 "Ошибка при обработке сообщения вне обработчика ({ConsumerGroup} w{WorkerIndex}). {Topic} p{Partition} o{Offset}",
                 _consumer.ConsumerGroup, _workerIndex, result.Topic, result.Partition.Value, result.Offset.Value);
-            await InvokeHandleFailed(result, error);
-            return new ProcessingOutcome(OutcomeKind.Failed, error);
+            await InvokeHandleFailed(result, ex);
+            return new ProcessingOutcome(OutcomeKind.Failed, ex);
         }
         finally
         {
@@ -1155,19 +1153,18 @@ internal sealed class KafkaConsumerWorker
         }
         catch (Exception ex)
         {
-            Exception error = ex;
-            processingException = error;
-            activity?.SetStatus(ActivityStatusCode.Error, error.Message);
+            processingException = ex;
+            activity?.SetStatus(ActivityStatusCode.Error, ex.Message);
             _logger.LogError(
-                error,
+                ex,
                 "Ошибка при обработке {Messages} вне обработчика ({ConsumerGroup} w{WorkerIndex})",
                 description, _consumer.ConsumerGroup, _workerIndex);
             foreach (ConsumeResult<string, string> result in messages)
             {
-                await InvokeHandleFailed(result, error);
+                await InvokeHandleFailed(result, ex);
             }
 
-            return new ProcessingOutcome(OutcomeKind.Failed, error);
+            return new ProcessingOutcome(OutcomeKind.Failed, ex);
         }
         finally
         {

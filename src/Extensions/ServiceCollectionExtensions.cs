@@ -55,7 +55,7 @@ public static class ServiceCollectionExtensions
         }
         catch (Exception ex)
         {
-            throw new Exception($"Kafka infrastructure service could not be initialized.", ex);
+            throw new Exception("Kafka infrastructure service could not be initialized.", ex);
         }
 
         return services;
